@@ -98,6 +98,7 @@ namespace Melmedex.Rsm.TestingClients
         public AdvancedTestingClient(IUserContext context, bool preview)
         {
             _context = context ?? GrpcUtilities.CreateDefaultContext();
+            Messages = new List<string>();
             if (_context != null)
             {
                 WriteMessage("DCG", false, 0, false, "***** DCG MODE: {0}@{1} *****", _context.UserIdentifier, _context.ServiceHost);
@@ -106,7 +107,6 @@ namespace Melmedex.Rsm.TestingClients
             Preview = preview;
             AsyncResults = new List<ITestingClientAsyncResult>();
             ClientSleepTimeAfterAction = 0;
-            Messages = new List<string>();
         }
 
         public void StartTask()
@@ -542,7 +542,7 @@ namespace Melmedex.Rsm.TestingClients
             var small = new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.UseSubdirectory, TestJobFileFiltering.Automatic);
 
             TestJobController jobController = new TestJobController(TestJobType.Normal, 1, 0, small, small,
-                                                TestJobAction.None, TestJobActionTiming.None, cleanUpClientDirectory ? TestJobCleanupOption.Success : TestJobCleanupOption.Never);
+                                                TestJobAction.None, TestJobActionTiming.None, cleanUpClientDirectory ? TestJobCleanupOption.AfterSuccess : TestJobCleanupOption.Never);
 
             return BasicTestAsync(queue, rootTemporaryClientDirectory, jobController);
         }
@@ -561,7 +561,7 @@ namespace Melmedex.Rsm.TestingClients
                                                     TestJobFileFiltering.Automatic);
 
             TestJobController jobController = new TestJobController(TestJobType.Normal, 1, 0, mediumOrLarge, mediumOrLarge,
-                                                TestJobAction.None, TestJobActionTiming.None, cleanUpClientDirectory ? TestJobCleanupOption.Success : TestJobCleanupOption.Never);
+                                                TestJobAction.None, TestJobActionTiming.None, cleanUpClientDirectory ? TestJobCleanupOption.AfterSuccess : TestJobCleanupOption.Never);
 
             return BasicTestAsync(queue, rootTemporaryClientDirectory, jobController);
         }
@@ -874,6 +874,7 @@ namespace Melmedex.Rsm.TestingClients
                     AddOutputFile(outputFiles, outputStorages, clientDirectory, null, directoryListingFileName, jobSubdirectory, outputFileHandler, "cancel", false, false);
                     break;
                 case TestJobAction.Inquire:
+                    AddOutputFile(outputFiles, outputStorages, clientDirectory, outputFinalSubdirectory, InquireOutputFileName, jobSubdirectory, outputFileHandler, "progress", false, true);
                     if (!automaticoutput) // Never match automatic matches because .txt or anything isn't put in automatic
                     {
                         AddOutputFile(outputFiles, outputStorages, clientDirectory, null, MockSolverInterruptCompleteFileExpected, jobSubdirectory, outputFileHandler, "normal", true, false);
@@ -1237,6 +1238,12 @@ namespace Melmedex.Rsm.TestingClients
                 arguments.Add(new Argument("$RSM_MACHINES", linOS));
             }
 
+            if (controller.Application != null)
+            {
+                applications = new List<Application> { controller.Application };
+                arguments = controller.Arguments;
+            }
+
             // Environment variables
             List<EnvironmentVariable> environmentVariables = new List<EnvironmentVariable>();
 
@@ -1490,7 +1497,7 @@ namespace Melmedex.Rsm.TestingClients
                                 }
                             case TestJobFileFiltering.GlobMatch:
                                 {
-                                    string progressGlob = controller.OutputFileHandler.GetGlobFromName(outputSubdir, localProgressPath, allowNull: false);
+                                    string progressGlob = controller.OutputFileHandler.GetGlobFromName(outputSubdir, localProgressPath, allowAutoBlank: false);
                                     WriteMessage("Validation", false, 1, true, "Calling inquire by name for: {0}", progressGlob);
                                     downloadResult = DoInquireDownload(fullJobDefinition.PersistedStorageId, clientDirectory, new[] { progressGlob }, "progress");
                                     break;

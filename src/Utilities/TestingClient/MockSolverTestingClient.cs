@@ -630,6 +630,12 @@ namespace Melmedex.Rsm.TestingClients
                 argList.Add(new Argument("$RSM_MACHINES", appendPlatforms: linuxPlatform));
             }
 
+            if (controller.Application != null)
+            {
+                appList = new List<Application> { controller.Application };
+                argList = controller.Arguments;
+            }
+
             new CommandsXmlFile(jobName, SynchronousExecution.Disabled, controller.NumberOfCores,
                 Redirect.NoRedirect, appList, argList, new List<EnvironmentVariable>())
                 .SaveToDirectory(clientDirectory, CommandsXmlFileName);
@@ -1899,10 +1905,10 @@ namespace Melmedex.Rsm.TestingClients
             WriteMessage(Results[controller.InstanceData], error, indentLevel, addPrefix, messageFormat, parameters);
         }
 
-        public static void WriteMessage(ITestingClientAsyncResult result, bool error, int indentLevel, bool addPrefix, 
-                                        string messageFormat, params object[] parameters)
+        public static void WriteMessage(ITestingClientAsyncResult result, bool error, int indentLevel, bool usingNestingLevelMessages, 
+                                        string messageFormat, params object[] args)
         {
-            string message = SystemMessage.Format(messageFormat, parameters);
+            string message = SystemMessage.Format(messageFormat, args);
 
             string indentation = @"  ";
             for (int i = 0; i < indentLevel; i++)
@@ -1910,7 +1916,7 @@ namespace Melmedex.Rsm.TestingClients
                 indentation += @"    ";
             }
 
-            string prefix = addPrefix ? @"[" + DateTime.Now.ToString(@"MM/dd/yy HH:mm:ss",CultureInfo.InvariantCulture) + @"]" : String.Empty;
+            string prefix = usingNestingLevelMessages ? @"[" + DateTime.Now.ToString(@"MM/dd/yy HH:mm:ss",CultureInfo.InvariantCulture) + @"]" : String.Empty;
             string errorTag = error ? @"++ERROR++" : String.Empty;
             message = SystemMessage.Format(prefix + indentation + errorTag + message);
 

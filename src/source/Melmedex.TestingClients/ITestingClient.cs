@@ -84,6 +84,21 @@ namespace Melmedex.Rsm.TestingClients
         /// Gets any messages captured by comparing the results to what is expected
         /// </summary>
         List<string> Messages { get; }
+
+        /// <summary>
+        /// Gets or sets how long the client sleeps after an action
+        /// </summary>
+        int ClientSleepTimeAfterAction { get; set; }
+
+        /// <summary>
+        /// Gets the results of the jobs this test runs
+        /// </summary>
+        List<ITestingClientAsyncResult> AsyncResults { get; }
+
+        /// <summary>
+        /// Writes a message about the given result
+        /// </summary>
+        void WriteMessage(ITestingClientAsyncResult result, bool error, int indentLevel, bool addPrefix, string messageFormat, params object[] parameters);
     }
 
 

@@ -154,7 +154,7 @@ namespace Melmedex.Rsm.TestingClients
         /// Used when auto-generating job folders, sometimes in harder tests we need to generate more in the cluster 
         /// directory than the client directory
         /// </summary>
-        internal IList<string> AlternateClientSideTestDirectories { get; set; }
+        internal IList<string> AlternateClientSideTestDirectories { get; set; } = new List<string>();
 
         /// <summary>
         /// The instance data to attach to this job

@@ -132,7 +132,7 @@ namespace Melmedex.Rsm.TestingClients
         /// <param name="baseFileName"></param>
         /// <param name="subdirectory"></param>
         /// <returns></returns>
-        public string MangleBaseNameWithOptions(string baseFileName, string subdirectory)
+        public string MangleBaseNameWithOptions(string baseFileName, string subdirectory = null)
         {
             var returnName = baseFileName;
             if (OtherFlags.HasFlag(TestJobFileCreationFlags.HasCapitalization))

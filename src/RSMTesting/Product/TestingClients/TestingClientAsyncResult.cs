@@ -126,6 +126,15 @@ namespace Melmedex.Rsm.TestingClients
 
         public string TaskId { get; set; }
 
+        public int ClientSleepTimeAfterAction { get; set; }
+
+        public List<ITestingClientAsyncResult> AsyncResults { get; } = new List<ITestingClientAsyncResult>();
+
+        public void WriteMessage(ITestingClientAsyncResult result, bool error, int indentLevel, bool addPrefix, string messageFormat, params object[] parameters)
+        {
+            MockSolverTestingClient.WriteMessage(result, error, indentLevel, addPrefix, messageFormat, parameters);
+        }
+
         #endregion
 
         #region Base class override and event handling
@@ -384,7 +393,7 @@ namespace Melmedex.Rsm.TestingClients
             switch (controller.TimingOption)
             {
                 // our other options should be higher than the one main testing point
-                case TestJobActionTiming.DuringRunning:
+                case TestJobActionTiming.AfterRunning:
                     break;
                 default:
                     throw new InvalidOperationException("Runtime option is being incorrectly handled, it has the incorrect value used here.");

@@ -192,6 +192,13 @@ namespace Melmedex.Rsm.TestingClients
 
         public string TaskId { get; private set; }
 
+        public List<ITestingClientAsyncResult> AsyncResults { get; } = new List<ITestingClientAsyncResult>();
+
+        public void WriteMessage(ITestingClientAsyncResult result, bool error, int indentLevel, bool addPrefix, string messageFormat, params object[] parameters)
+        {
+            _messageWriter(result, error, indentLevel, addPrefix, messageFormat, parameters);
+        }
+
         protected override Task<bool> OperationTask
         {
             get
