@@ -516,7 +516,7 @@ namespace Melmedex.Rsm.Client.Core
         internal static ReadOnlyCollection<string> Copy(string from, string to, IEnumerable<string> patterns, IEnumerable<string> exclusions,
             bool recursive, bool upload, bool tracking = true)
         {
-            var excluded = new HashSet<string>((exclusions ?? new string[0]).SelectMany(p => Find(from, p, recursive)));
+            HashSet<string> excluded = FindAll(from, exclusions, recursive);
             var copied = new List<string>();
             foreach (string pattern in patterns)
             {
@@ -555,6 +555,14 @@ namespace Melmedex.Rsm.Client.Core
                 "^" + System.Text.RegularExpressions.Regex.Escape(Path.GetFileName(path)).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
             SearchOption depth = recursive && !Path.IsPathRooted(pattern) ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             return Directory.EnumerateFiles(directory, "*", depth).Where(f => name.IsMatch(Path.GetFileName(f))).ToList();
+        }
+
+        /// <summary>
+        /// The files below the root that match any of the patterns (none when there are none).
+        /// </summary>
+        internal static HashSet<string> FindAll(string root, IEnumerable<string> patterns, bool recursive)
+        {
+            return new HashSet<string>((patterns ?? new string[0]).SelectMany(p => Find(root, p, recursive)));
         }
 
         private static (long, DateTime) Stamp(string file)

@@ -341,7 +341,7 @@ namespace Melmedex.Rsm.Client.Storage
         private static ReadOnlyCollection<string> Find(string storageId, IEnumerable<string> patterns, IEnumerable<string> exclusions, bool recursive)
         {
             string root = FindStorage(storageId).Directory;
-            var excluded = new HashSet<string>((exclusions ?? new string[0]).SelectMany(p => FileTransfer.Find(root, p, recursive)));
+            HashSet<string> excluded = FileTransfer.FindAll(root, exclusions, recursive);
             return patterns.SelectMany(p => FileTransfer.Find(root, p, recursive)).Where(f => !excluded.Contains(f))
                 .Select(f => Path.GetRelativePath(root, f).Replace('\\', '/')).Distinct().ToList().AsReadOnly();
         }
