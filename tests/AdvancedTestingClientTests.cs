@@ -18,12 +18,15 @@ namespace Melmedex.Rsm.TestingClients.Tests
         }
 
         private static TestJobController Controller(TestJobType type, TestJobAction action = TestJobAction.None,
-            TestJobActionTiming timing = TestJobActionTiming.None, int exitCode = 0, TestJobFileFiltering outputFiltering = TestJobFileFiltering.Automatic)
+            TestJobActionTiming timing = TestJobActionTiming.None, int exitCode = 0, TestJobFileFiltering outputFiltering = TestJobFileFiltering.Automatic,
+            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic)
         {
-            TestJobFileFiltering inputFiltering = type == TestJobType.Parallel ? TestJobFileFiltering.GlobMatch : TestJobFileFiltering.Automatic;
-            return new TestJobController(type, 1, exitCode, new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.None, inputFiltering),
-                new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.None, type == TestJobType.Parallel ? inputFiltering : outputFiltering),
-                action, timing, TestJobCleanupOption.AfterSuccess);
+            if (type == TestJobType.Parallel)
+            {
+                inputFiltering = outputFiltering = TestJobFileFiltering.GlobMatch;
+            }
+            return new TestJobController(type, 1, exitCode, new TestFileHandler(TestJobFileSize.Small, flags, inputFiltering),
+                new TestFileHandler(TestJobFileSize.Small, flags, outputFiltering), action, timing, TestJobCleanupOption.AfterSuccess);
         }
 
         private static AdvancedTestingClient AssertPasses(AdvancedTestingClient client, string root, TestJobController controller)
@@ -50,15 +53,24 @@ namespace Melmedex.Rsm.TestingClients.Tests
         [InlineData(TestJobAction.Inquire, TestJobActionTiming.AfterRunning, 0, TestJobFileFiltering.GlobMatch)]
         [InlineData(TestJobAction.Interrupt, TestJobActionTiming.AfterRunning, 0, TestJobFileFiltering.Automatic)]
         [InlineData(TestJobAction.Abort, TestJobActionTiming.AfterRunning, 0, TestJobFileFiltering.Automatic)]
-        public void NormalJobPasses(TestJobAction action, TestJobActionTiming timing, int exitCode, TestJobFileFiltering outputFiltering)
+        [InlineData(TestJobAction.Interrupt, TestJobActionTiming.AfterRunning, 0, TestJobFileFiltering.Automatic, TestJobFileCreationFlags.HasSpaces)]
+        [InlineData(TestJobAction.Inquire, TestJobActionTiming.AfterRunning, 0, TestJobFileFiltering.Automatic, TestJobFileCreationFlags.HasCapitalization)]
+        [InlineData(TestJobAction.None, TestJobActionTiming.None, 0, TestJobFileFiltering.Explicit, TestJobFileCreationFlags.UseSubdirectory,
+            TestJobFileFiltering.Explicit)]
+        [InlineData(TestJobAction.None, TestJobActionTiming.None, 0, TestJobFileFiltering.GlobMatch,
+            TestJobFileCreationFlags.UseSubdirectory | TestJobFileCreationFlags.HasCapitalization, TestJobFileFiltering.GlobMatch)]
+        public void NormalJobPasses(TestJobAction action, TestJobActionTiming timing, int exitCode, TestJobFileFiltering outputFiltering,
+            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic)
         {
-            AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Normal, action, timing, exitCode, outputFiltering));
+            AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Normal, action, timing, exitCode, outputFiltering, flags, inputFiltering));
         }
 
-        [Fact]
-        public void ParallelJobsShareAStorage()
+        [Theory]
+        [InlineData(TestJobFileCreationFlags.None)]
+        [InlineData(TestJobFileCreationFlags.UseSubdirectory)]
+        public void ParallelJobsShareAStorage(TestJobFileCreationFlags flags)
         {
-            AdvancedTestingClient client = AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Parallel));
+            AdvancedTestingClient client = AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Parallel, flags: flags));
 
             Assert.Equal(2, client.AsyncResults.Count);
             Assert.Equal(2, client.Messages.Count(m => m.EndsWith("Validated final results: True")));

@@ -43,6 +43,9 @@ namespace Melmedex.Rsm.TestingClients.Tests
                         output: new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.None, TestJobFileFiltering.GlobMatch));
                 case "interrupt":
                     return Controller(TestJobAction.Interrupt, TestJobActionTiming.AfterRunning);
+                case "interrupt with spaces":
+                    var spaces = new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.HasSpaces, TestJobFileFiltering.Automatic);
+                    return Controller(TestJobAction.Interrupt, TestJobActionTiming.AfterRunning, input: spaces, output: spaces);
                 case "abort during submit":
                     return Controller(TestJobAction.Abort, TestJobActionTiming.DuringSubmit);
                 case "abort after submit":
@@ -161,6 +164,7 @@ namespace Melmedex.Rsm.TestingClients.Tests
         [InlineData("2 cores, subfolders and globs")]
         [InlineData("inquire")]
         [InlineData("interrupt")]
+        [InlineData("interrupt with spaces")]
         [InlineData("abort after submit")]
         [InlineData("abort after running")]
         public void StorageJobPasses(string job)

@@ -1402,12 +1402,13 @@ namespace Melmedex.Rsm.TestingClients
                                                             string jobSubdirectory, TestFileHandler inputFileHandler, string tag, bool allowAutoNull, bool preview)
         {
             string localPath = string.IsNullOrWhiteSpace(clientDirectory) ? clientSubdirectory : PathHelper.Combine(clientDirectory, clientSubdirectory);
+            string storageLocation = string.IsNullOrWhiteSpace(clientDirectory) ? jobSubdirectory : PathHelper.Combine(true, jobSubdirectory, clientSubdirectory);
 
             // Find the storage definition.
             StorageTransferDefinition def = null;
             foreach (var odef in inputDefinitions)
             {
-                if (odef.LocalDirectory == localPath && odef.StorageLocation == jobSubdirectory && odef.Tag == tag)
+                if (odef.LocalDirectory == localPath && odef.StorageLocation == storageLocation && odef.Tag == tag)
                 {
                     def = odef;
                 }
@@ -1419,7 +1420,7 @@ namespace Melmedex.Rsm.TestingClients
                 filesToUpload.Add(toBeAdded);
                 if (def == null)
                 {
-                    def = new StorageTransferDefinition(localPath, jobSubdirectory, toBeAdded.Tag);
+                    def = new StorageTransferDefinition(localPath, storageLocation, toBeAdded.Tag);
                     inputDefinitions.Add(def);
                 }
 
@@ -1607,7 +1608,7 @@ namespace Melmedex.Rsm.TestingClients
             // Set the TransferDefinition
             IStorageClient storageClient = StorageClientFactory.Create(_context).CreateStorageClient();
 
-            List<string> uploadInterruptFile = new List<string> { InterruptInputFileName };
+            List<string> uploadInterruptFile = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName, null) };
             using (ITransferStorageAsyncResult interruptTransferResult = storageClient.UploadAsync(storageId, clientDirectory, uploadInterruptFile, null, "MockSolverTestingClient Interrupt",
                                                                                                     true))
             {

@@ -1104,7 +1104,7 @@ namespace Melmedex.Rsm.TestingClients
                 throw new ArgumentNullException(@"controller");
             string interruptFile = CreateInterruptFile(clientDirectory, controller);
             var storageClient = StorageClientFactory.Create(_context).CreateStorageClient();
-            List<string> items = new List<string> { InterruptInputFileName };
+            List<string> items = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName) };
 
             //throw in job uploader for the interrupt file
             using (var asyncResult = storageClient.UploadAsync(storageId, clientDirectory, items, null, 
