@@ -19,14 +19,15 @@ namespace Melmedex.Rsm.TestingClients.Tests
 
         private static TestJobController Controller(TestJobType type, TestJobAction action = TestJobAction.None,
             TestJobActionTiming timing = TestJobActionTiming.None, int exitCode = 0, TestJobFileFiltering outputFiltering = TestJobFileFiltering.Automatic,
-            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic)
+            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic,
+            int cores = 1, TestJobFileSize outputSize = TestJobFileSize.Small)
         {
             if (type == TestJobType.Parallel)
             {
                 inputFiltering = outputFiltering = TestJobFileFiltering.GlobMatch;
             }
-            return new TestJobController(type, 1, exitCode, new TestFileHandler(TestJobFileSize.Small, flags, inputFiltering),
-                new TestFileHandler(TestJobFileSize.Small, flags, outputFiltering), action, timing, TestJobCleanupOption.AfterSuccess);
+            return new TestJobController(type, cores, exitCode, new TestFileHandler(TestJobFileSize.Small, flags, inputFiltering),
+                new TestFileHandler(outputSize, flags, outputFiltering), action, timing, TestJobCleanupOption.AfterSuccess);
         }
 
         private static AdvancedTestingClient AssertPasses(AdvancedTestingClient client, string root, TestJobController controller)
@@ -59,10 +60,14 @@ namespace Melmedex.Rsm.TestingClients.Tests
             TestJobFileFiltering.Explicit)]
         [InlineData(TestJobAction.None, TestJobActionTiming.None, 0, TestJobFileFiltering.GlobMatch,
             TestJobFileCreationFlags.UseSubdirectory | TestJobFileCreationFlags.HasCapitalization, TestJobFileFiltering.GlobMatch)]
+        [InlineData(TestJobAction.None, TestJobActionTiming.None, 0, TestJobFileFiltering.Explicit, TestJobFileCreationFlags.None,
+            TestJobFileFiltering.Automatic, 2, TestJobFileSize.Medium)]
         public void NormalJobPasses(TestJobAction action, TestJobActionTiming timing, int exitCode, TestJobFileFiltering outputFiltering,
-            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic)
+            TestJobFileCreationFlags flags = TestJobFileCreationFlags.None, TestJobFileFiltering inputFiltering = TestJobFileFiltering.Automatic,
+            int cores = 1, TestJobFileSize outputSize = TestJobFileSize.Small)
         {
-            AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Normal, action, timing, exitCode, outputFiltering, flags, inputFiltering));
+            AssertPasses(new AdvancedTestingClient(), _root, Controller(TestJobType.Normal, action, timing, exitCode, outputFiltering, flags, inputFiltering,
+                cores, outputSize));
         }
 
         [Theory]

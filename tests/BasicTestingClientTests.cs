@@ -29,11 +29,13 @@ namespace Melmedex.Rsm.TestingClients.Tests
         }
 
         [Theory]
-        [InlineData(1)]
-        [InlineData(3)]
-        public void BigFileTestCopiesTheWholeFile(long megabytes)
+        [InlineData(1, false)]
+        [InlineData(3, false)]
+        [InlineData(1, true)]
+        public void BigFileTestCopiesTheWholeFile(long megabytes, bool rootFromVariable)
         {
-            Assert.True(new BasicTestingClient().BigFileTestAndWait("localhost", _root, false, megabytes));
+            Environment.SetEnvironmentVariable("RSM_TEST_ROOT", _root);
+            Assert.True(new BasicTestingClient().BigFileTestAndWait("localhost", rootFromVariable ? "%RSM_TEST_ROOT%" : _root, false, megabytes));
             string clientDirectory = Assert.Single(Directory.GetDirectories(_root));
             Assert.Equal(megabytes * 1000000, new FileInfo(Path.Combine(clientDirectory, "copy.out")).Length);
         }

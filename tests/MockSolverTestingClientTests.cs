@@ -31,6 +31,8 @@ namespace Melmedex.Rsm.TestingClients.Tests
                 case "3 cores, special characters, explicit":
                     var special = new TestFileHandler(TestJobFileSize.Small, TestJobFileCreationFlags.HasSpecialCharacters, TestJobFileFiltering.Explicit);
                     return Controller(cores: 3, input: special, output: special);
+                case "medium output, explicit, 2 cores":
+                    return Controller(cores: 2, output: new TestFileHandler(0, 1, 0, TestJobFileCreationFlags.None, TestJobFileFiltering.Explicit));
                 case "exit code 3":
                     return Controller(exitCode: 3);
                 case "transfer files":
@@ -73,6 +75,7 @@ namespace Melmedex.Rsm.TestingClients.Tests
         [InlineData("default")]
         [InlineData("2 cores, subfolders and globs")]
         [InlineData("3 cores, special characters, explicit")]
+        [InlineData("medium output, explicit, 2 cores")]
         [InlineData("exit code 3")]
         [InlineData("transfer files")]
         public void MockSolverJobPasses(string job)

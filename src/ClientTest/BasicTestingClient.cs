@@ -72,7 +72,7 @@ namespace Melmedex.Rsm.TestingClients
             var controller = new TestJobController(TestJobType.Normal, 1, 0, new TestFileHandler(),
                 new TestFileHandler(),
                 TestJobAction.None, TestJobActionTiming.None, TestJobCleanupOption.Always);
-            var result = new TestingClientAsyncResult(job, clientDirectory, controller,
+            var result = new TestingClientAsyncResult(_context, job, clientDirectory, controller,
                 NoIntermediateActionOrValidation,
                 DoNothing,
                 BasicTestValidateResultClientDirectory);
@@ -175,7 +175,7 @@ namespace Melmedex.Rsm.TestingClients
             // command executes - in bytes.
             controller.BigFileTestSize = bigFileSize;
 
-            var result = new TestingClientAsyncResult(job, clientDirectory, controller,
+            var result = new TestingClientAsyncResult(_context, job, clientDirectory, controller,
                 NoIntermediateActionOrValidation,
                 DoNothing,
                 BigFileTestValidateResultClientDirectory);
@@ -223,7 +223,7 @@ namespace Melmedex.Rsm.TestingClients
                 throw new ArgumentNullException("queue");
             }
 
-            clientDirectory = CreateNewClientDirectory(rootTemporaryClientDirectory, null);
+            clientDirectory = PathHelper.ExpandEnvironmentVariables(CreateNewClientDirectory(rootTemporaryClientDirectory, null));
             if (bigFileSizeInBytes != 0)
             {
                 return BigFileTestJobDefinition(queue, clientDirectory, bigFileSizeInBytes);

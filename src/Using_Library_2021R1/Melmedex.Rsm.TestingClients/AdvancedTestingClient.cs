@@ -941,8 +941,8 @@ namespace Melmedex.Rsm.TestingClients
                 // never create the small files for just small.  We check for a constant number of output files.
                 if (medium > 0 || large > 0)
                 {
-                    int count = 1;
-                    while (count < (medium > 0 ? medium : large))
+                    int count = 0;
+                    while (count < Math.Max(medium > 0 ? medium : large, jobController.NumberOfCores))
                     {
                         AddOutputFile(outputFiles, outputStorages, clientDirectory, null, BaseOutputLargeFileName + SystemMessage.Format(OutputLargeFileAppendedFormat, count), 
                                         jobSubdirectory, outputFileHandler, "normal", false, false);
@@ -1608,7 +1608,7 @@ namespace Melmedex.Rsm.TestingClients
             // Set the TransferDefinition
             IStorageClient storageClient = StorageClientFactory.Create(_context).CreateStorageClient();
 
-            List<string> uploadInterruptFile = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName, null) };
+            List<string> uploadInterruptFile = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName, DetermineFinalInputSubdirectory(controller.InputFileHandler)) };
             using (ITransferStorageAsyncResult interruptTransferResult = storageClient.UploadAsync(storageId, clientDirectory, uploadInterruptFile, null, "MockSolverTestingClient Interrupt",
                                                                                                     true))
             {

@@ -407,8 +407,8 @@ namespace Melmedex.Rsm.TestingClients
                 GetAdditionalFileSizeNumbers(outputFileHandler, out small, out medium, out large);
                 if (medium > 0 || large > 0)
                 {
-                    int numToCreate = medium > 0 ? medium : large;
-                    for (int j = 1; j < numToCreate; j++)
+                    int numToCreate = Math.Max(medium > 0 ? medium : large, jobController.NumberOfCores);
+                    for (int j = 0; j < numToCreate; j++)
                     {
                         outputFiles.Add(new JobFileDefinition(
                                             outputFileHandler.GetGlobFromName(@"", BaseOutputLargeFileName + SystemMessage.Format(OutputLargeFileAppendedFormat, j), false),
@@ -1104,7 +1104,7 @@ namespace Melmedex.Rsm.TestingClients
                 throw new ArgumentNullException(@"controller");
             string interruptFile = CreateInterruptFile(clientDirectory, controller);
             var storageClient = StorageClientFactory.Create(_context).CreateStorageClient();
-            List<string> items = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName) };
+            List<string> items = new List<string> { controller.InputFileHandler.MangleBaseNameWithOptions(InterruptInputFileName, DetermineFinalInputSubdirectory(controller.InputFileHandler)) };
 
             //throw in job uploader for the interrupt file
             using (var asyncResult = storageClient.UploadAsync(storageId, clientDirectory, items, null, 
