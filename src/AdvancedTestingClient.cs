@@ -359,7 +359,7 @@ namespace Melmedex.Rsm.TestingClients
             // Double the files
             var jobFileDefsAndUploadDefs = SetupClientDirectoryAndJobDefinition(_queue, _clientDirectory, storageId, inputFinalSubdirectory, DirectoryListingFileName, _jobController, Preview);
 
-            TestingClientAsyncResult2 job1 = new TestingClientAsyncResult2("Job1", _context, jobFileDefsAndUploadDefs.Item1, _jobController,
+            StorageTestingClientAsyncResult job1 = new StorageTestingClientAsyncResult("Job1", _context, jobFileDefsAndUploadDefs.Item1, _jobController,
                                                                             _performAndValidateIntermediateAction, _preFinalizeCleanup, _validateFinalResults, WriteMessage);
             AsyncResults.Add(job1);
 
@@ -371,7 +371,7 @@ namespace Melmedex.Rsm.TestingClients
             {
                 job2def = SetupClientDirectoryAndJobDefinition(_queue, _clientDirectory, storageId, outputFinalSubdirectory, DirectoryListingFileName2, _jobController, Preview);
 
-                job2 = new TestingClientAsyncResult2("Job2", _context, job2def.Item1, _jobController,
+                job2 = new StorageTestingClientAsyncResult("Job2", _context, job2def.Item1, _jobController,
                                                         _performAndValidateIntermediateAction, _preFinalizeCleanup, _validateFinalResults, WriteMessage);
                 AsyncResults.Add(job2);
 

@@ -176,7 +176,7 @@ namespace Melmedex.Rsm.TestingClients
                                                  new TestingClientAsyncResult(jobDefinition, clientDirectory, jobController,
                                                                               performAndValidateIntermediateAction,
                                                                               preFinalizeCleanup, validateFinalResults)
-                                               : new TestingClientAsyncResult2(@"MockSolverTestingClient", _context, jobDefinition, jobController,
+                                               : new StorageTestingClientAsyncResult(@"MockSolverTestingClient", _context, jobDefinition, jobController,
                                                                                performAndValidateIntermediateAction,
                                                                                preFinalizeCleanup, validateFinalResults, WriteMessage);
 

@@ -33,7 +33,7 @@ namespace Melmedex.Rsm.TestingClients
     /// the job submission. Refer to "UseAutomaticUpload" and "UseAutomaticDownload" in the job submission. See
     /// that class for documentation.
     /// </summary>
-    internal sealed class TestingClientAsyncResult2 : 
+    internal sealed class StorageTestingClientAsyncResult : 
         TaskBasedClientAsyncResult<bool, bool>, ITestingClientAsyncResult
 
     {
@@ -102,7 +102,7 @@ namespace Melmedex.Rsm.TestingClients
         /// <param name="postIntermediateAction"></param>
         /// <param name="validateJobResult"></param>
         /// <param name="messageWriter"></param>
-        internal TestingClientAsyncResult2(string taskId, IUserContext context, FullJobDefinition fullJobDefinition, 
+        internal StorageTestingClientAsyncResult(string taskId, IUserContext context, FullJobDefinition fullJobDefinition, 
             TestJobController jobController, PerformActionAndValidate performAndValidateIntermediateAction,
             PreFinalizeCleanup postIntermediateAction, ValidateFinalResults validateJobResult,
             MessageWriter messageWriter)
