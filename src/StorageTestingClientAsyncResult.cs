@@ -329,16 +329,16 @@ namespace Melmedex.Rsm.TestingClients
             try
             {
                 //An operation is only applicable if it isn'ts Never
-                bool specialOperation = false;
+                bool inquire = false;
                 bool specialOperationPerformed = false;
-                bool specialSleep = false;
-                bool specialKill = false;
-                _jobController.GetOperationOptionsAsBooleans(out specialOperation, out specialSleep,
-                    out specialKill);
-                bool actionPerformed =
+                bool interrupt = false;
+                bool cancel = false;
+                _jobController.GetOperationOptionsAsBooleans(out inquire, out interrupt,
+                    out cancel);
+                bool specialOperationRequested =
                     //if either the abort or kill action don't occur (are Never), then action is false.
-                    specialOperation || specialSleep || specialKill;
-                if (actionPerformed && !specialOperationPerformed
+                    inquire || interrupt || cancel;
+                if (specialOperationRequested && !specialOperationPerformed
                     &&
                     (_jobController.TimingOption == TestJobActionTiming.AfterSubmit))
                 {
@@ -362,7 +362,7 @@ namespace Melmedex.Rsm.TestingClients
 
                 while (!CurrentJobStatus.IsTerminal)
                 {
-                    if (actionPerformed
+                    if (specialOperationRequested
                         && !specialOperationPerformed
                         &&
                         AfterRunningTimeCheck(runningStartTime, _jobController, out timeToSleep))
@@ -374,13 +374,13 @@ namespace Melmedex.Rsm.TestingClients
                     }
 
                     //Don't sleep until the intermediate action is performed
-                    if (!actionPerformed || specialOperationPerformed)
+                    if (!specialOperationRequested || specialOperationPerformed)
                     {
                         if (ClientSleepTimeAfterAction > 0)
                         {
                             _messageWriter(this, false, 0, true, "Client is sleeping for {0}ms.",
                                 ClientSleepTimeAfterAction);
-                            System.Threading.Thread.Sleep(ClientSleepTimeAfterAction);
+                            Thread.Sleep(ClientSleepTimeAfterAction);
                             _messageWriter(this, false, 1, true, "Client is waking up.");
                         }
                     }
@@ -653,7 +653,7 @@ namespace Melmedex.Rsm.TestingClients
                 case TestJobCleanupOption.Never:
                     return false;
                 case TestJobCleanupOption.AfterSuccess:
-                    return validationSuccess == true;
+                    return validationSuccess;
                 case TestJobCleanupOption.Always:
                 default:
                     return true;
@@ -693,8 +693,7 @@ namespace Melmedex.Rsm.TestingClients
         private bool PerformSpecialOperationAndValidate(string clientDirectory, IInteractionClient client, TestJobController actionInfo)
         {
             _messageWriter(this, false, 0, true, "Intermediate call starting now.");
-            bool specialOperationsSuccess;
-            specialOperationsSuccess =
+            bool specialOperationsSuccess =
                 _performAndValidateIntermediateAction(clientDirectory, _fullJobDefinition, client, actionInfo);
             if (!specialOperationsSuccess)
             {
@@ -782,11 +781,11 @@ namespace Melmedex.Rsm.TestingClients
             {
                 return string.Empty;
             }
-            return fileNames.Aggregate<string, string>(string.Empty,
+            return fileNames.Aggregate(string.Empty,
                 (current, name) => current + name + ";").TrimEnd(';');
         }
 
-        #region COMoComObject
+        #region Dispose
 
         /// <summary>
         /// Disposes the asynchronous operation

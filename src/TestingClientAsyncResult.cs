@@ -106,7 +106,7 @@ namespace Melmedex.Rsm.TestingClients
             get
             {
                 _submissionCompleteEvent.WaitOne();
-                return _interactionClient != null ? ((IJobBoundClient)_interactionClient).PersistableId : null;
+                return _interactionClient != null ? _interactionClient.PersistableId : null;
             }
         }
 
@@ -149,8 +149,8 @@ namespace Melmedex.Rsm.TestingClients
 
             MockSolverTestingClient.WriteMessage(this, false, 0, usingNestingLevelMessages: true, messageFormat: "Job is being submitted....");
 
-            var finalized = false;
-            var cleanupJob = true;
+            var exceptionOccurred = false;
+            var validationSuccess = true;
             var cancelDuringSubmit = _jobController.RuntimeOption == TestJobAction.Abort && _jobController.TimingOption == TestJobActionTiming.DuringSubmit;
             try
             {
@@ -174,8 +174,8 @@ namespace Melmedex.Rsm.TestingClients
                     if (_interactionClient == null)
                         throw new InvalidOperationException("InteractionClient returned from Submission is null");
 
-                    var nativeId = ((IJobBoundClient)_interactionClient).PersistableId as NativeJobId;
-                    var grpcId = ((IJobBoundClient)_interactionClient).PersistableId as GrpcJobId;
+                    var nativeId = _interactionClient.PersistableId as NativeJobId;
+                    var grpcId = _interactionClient.PersistableId as GrpcJobId;
                     if (nativeId != null)
                     {
                         _jobController.RsmJobId = nativeId.JobManagementJobId.InternalId;
@@ -191,20 +191,20 @@ namespace Melmedex.Rsm.TestingClients
             catch (Exception e)
             {
                 Logging.LogException(e);
-                finalized = true;
-                cleanupJob = false;
+                exceptionOccurred = true;
+                validationSuccess = false;
                 throw;
             }
             finally
             {
                 _submissionCompleteEvent.Set();
-                if (finalized)
+                if (exceptionOccurred)
                 {
                     Action releaseActionDuringInterruption = null;
                     if (_interactionClient != null)
                         releaseActionDuringInterruption = () => _interactionClient.ReleaseAndWait();
-                    var cleanUp = DetermineCleanup(cleanupJob);
-                    ReleaseAndCleanup(releaseActionDuringInterruption, finalized, cleanUp);
+                    var cleanUp = DetermineCleanup(validationSuccess);
+                    ReleaseAndCleanup(releaseActionDuringInterruption, exceptionOccurred, cleanUp);
                 }
             }
 
@@ -215,7 +215,7 @@ namespace Melmedex.Rsm.TestingClients
             // if we wanted to cancel during submit, we still need to check to be sure the job launched and was canceled appropriately
             if (cancelDuringSubmit)
             {
-                if (_interactionClient == null || _interactionClient == null)
+                if (_interactionClient == null)
                 {
                     MockSolverTestingClient.WriteMessage(this, false, 0, usingNestingLevelMessages: true, messageFormat: "Cancel during submit was completed.");
                     return _validateJobResult(_clientDirectory, null, null, _jobController); // job doesn't exist within RSM, nothing else to do
@@ -227,18 +227,18 @@ namespace Melmedex.Rsm.TestingClients
 
             try
             {
-                bool performOperation;
-                bool actionWithSleep;
-                bool actionDuringRun;
-                _jobController.GetOperationOptionsAsBooleans(out actionDuringRun, out performOperation, out actionWithSleep);
-                var intermediateAction = false;
-                var specialActionFailed = actionDuringRun || actionWithSleep || performOperation;
-                if (specialActionFailed && intermediateAction == false &&
+                bool interrupt;
+                bool cancel;
+                bool inquire;
+                _jobController.GetOperationOptionsAsBooleans(out inquire, out interrupt, out cancel);
+                var specialOperationPerformed = false;
+                var specialOperationRequested = inquire || cancel || interrupt;
+                if (specialOperationRequested && specialOperationPerformed == false &&
                     _jobController.TimingOption == TestJobActionTiming.AfterSubmit)
                 {
                     // if the operation doesn't occur because we don't have time, we still call the validate method to make sure nothing was actually done
-                    cleanupJob = PerformSpecialOperationAndValidate(_clientDirectory, _interactionClient, _jobController);
-                    intermediateAction = true;
+                    validationSuccess = PerformSpecialOperationAndValidate(_clientDirectory, _interactionClient, _jobController);
+                    specialOperationPerformed = true;
                 }
 
                 CurrentJobStatus = _interactionClient.QueryStatusAndWait();
@@ -247,7 +247,7 @@ namespace Melmedex.Rsm.TestingClients
                 MockSolverTestingClient.WriteMessage(this, false, 0, usingNestingLevelMessages: true, messageFormat: "Waiting for running state.");
 
                 CurrentJobStatus = ((IInteractionClientAdvanced)_interactionClient).WaitForRunning();
-                var statusTime = DateTime.Now;
+                var runningStartTime = DateTime.Now;
                 var statusWaitTime = TimeSpan.FromMilliseconds(
                     clientPollingDefaults.InteractionClientWaitForCompletionMillisecondsPollFrequency);
                 MockSolverTestingClient.WriteMessage(this, false, 1, usingNestingLevelMessages: true, messageFormat: "Job is running.");
@@ -255,19 +255,19 @@ namespace Melmedex.Rsm.TestingClients
                 while (!CurrentJobStatus.IsTerminal)
                 {
                     // if we are performing an during solve operation, wait until we are in the proper amount of time, or going past the end of the job
-                    if (specialActionFailed && intermediateAction == false &&
-                        AfterRunningTimeCheck(statusTime, _jobController, out statusWaitTime))
+                    if (specialOperationRequested && specialOperationPerformed == false &&
+                        AfterRunningTimeCheck(runningStartTime, _jobController, out statusWaitTime))
                     {
-                        cleanupJob = PerformSpecialOperationAndValidate(_clientDirectory, _interactionClient,
+                        validationSuccess = PerformSpecialOperationAndValidate(_clientDirectory, _interactionClient,
                             _jobController);
-                        intermediateAction = true;
+                        specialOperationPerformed = true;
                         statusWaitTime =
                             TimeSpan.FromMilliseconds(
                                 clientPollingDefaults.InteractionClientWaitForCompletionMillisecondsPollFrequency);
                     }
 
                     // if we are dealing with sleep operations, this is done after the operation if we are performing one, or before it is performed and the status is checked
-                    if (!(specialActionFailed) || intermediateAction)
+                    if (!(specialOperationRequested) || specialOperationPerformed)
                     {
                         if (_jobController.ClientSleepTimeAfterAction > 0)
                         {
@@ -283,8 +283,8 @@ namespace Melmedex.Rsm.TestingClients
             }
             catch (Exception e)
             {
-                finalized = true;
-                cleanupJob = false;
+                exceptionOccurred = true;
+                validationSuccess = false;
                 MockSolverTestingClient.WriteMessage(this, true, 0, usingNestingLevelMessages: true, messageFormat: "Exception monitoring job. {0}", args: e.Message);
                 Logging.LogException(e);
             }
@@ -300,8 +300,8 @@ namespace Melmedex.Rsm.TestingClients
             }
             catch (Exception e)
             {
-                finalized = true;
-                cleanupJob = false;
+                exceptionOccurred = true;
+                validationSuccess = false;
                 MockSolverTestingClient.WriteMessage(this, true, 0, usingNestingLevelMessages: true, messageFormat: "Exception running post Intermediate action. {0}", args: e.Message);
 
                 Logging.LogException(e);
@@ -330,15 +330,15 @@ namespace Melmedex.Rsm.TestingClients
                     return false;
 
                 MockSolverTestingClient.WriteMessage(this, false, 1, usingNestingLevelMessages: true, messageFormat: "Validating finalization results.");
-                cleanupJob = _validateJobResult(_clientDirectory, finalizationClient.DownloadResult,
-                    finalizationClient.FinalStatus, _jobController) & cleanupJob;
+                validationSuccess = _validateJobResult(_clientDirectory, finalizationClient.DownloadResult,
+                    finalizationClient.FinalStatus, _jobController) & validationSuccess;
 
                 #endregion
             }
             catch (Exception e)
             {
-                finalized = true;
-                cleanupJob = false;
+                exceptionOccurred = true;
+                validationSuccess = false;
                 MockSolverTestingClient.WriteMessage(this, true, 0, usingNestingLevelMessages: true, messageFormat: "Exception finalizing or validating job. {0}", args: e.Message);
                 Logging.LogException(e);
             }
@@ -349,22 +349,22 @@ namespace Melmedex.Rsm.TestingClients
                 if (finalizationClient == null)
                 {
                     releaseDuringCleanup = () => _interactionClient.ReleaseAndWait();
-                    cleanupJob = false;
+                    validationSuccess = false;
                     MockSolverTestingClient.WriteMessage(this, true, 0, usingNestingLevelMessages: true, messageFormat: "Finalization client doesn't exist. Using interaction client to release.");
                 }
                 else
                 {
                     releaseDuringCleanup = () => finalizationClient.Release();
                 }
-                var cleanUp = DetermineCleanup(cleanupJob);
+                var cleanUp = DetermineCleanup(validationSuccess);
                 MockSolverTestingClient.WriteMessage(this, false, 0, usingNestingLevelMessages: true, messageFormat: "Releasing job.");
 
-                ReleaseAndCleanup(releaseDuringCleanup, finalized, cleanUp);
+                ReleaseAndCleanup(releaseDuringCleanup, exceptionOccurred, cleanUp);
                 MockSolverTestingClient.WriteMessage(this, false, 1, usingNestingLevelMessages: true, messageFormat: cleanUp ? "Job cleaned." : "Job not cleaned.");
             }
 
             return
-                cleanupJob; // we only return the status after the finalization and release, because we also wait during the release for any cleanup
+                validationSuccess; // we only return the status after the finalization and release, because we also wait during the release for any cleanup
         }
 
         private bool DetermineCleanup(bool validationSuccess)
