@@ -91,7 +91,7 @@ namespace Melmedex.Rsm.TestingClients
         private ValidateFinalResults _validateFinalResults;
 
         public AdvancedTestingClient()
-            : this((IUserContext)null, false)
+            : this(null, false)
         {
         }
 
@@ -2341,12 +2341,12 @@ namespace Melmedex.Rsm.TestingClients
 
             if (cores > 1)
             {
-                List<string> outputFileNamesCutNFilter = GetBasicMockSolverOutputDataFileNames(cores);
+                List<string> outputFileNames = GetBasicMockSolverOutputDataFileNames(cores);
 
-                for (int i = 0; i < outputFileNamesCutNFilter.Count; i += 2)
+                for (int i = 0; i < outputFileNames.Count; i += 2)
                 {
                     // MockSolver doesn't have the hostid in the file names, so just rearrange the expected files names
-                    string expectedFile = Path.Combine(clientDirectory, outputFileNamesCutNFilter[i + 1]);
+                    string expectedFile = Path.Combine(clientDirectory, outputFileNames[i + 1]);
                     if (!File.Exists(expectedFile))
                     {
                         if (!controller.LocalScratchOption)
@@ -2363,7 +2363,7 @@ namespace Melmedex.Rsm.TestingClients
                     else
                     {
                         additionalFileCount++;
-                        string foundFile = Path.Combine(clientDirectory, outputFileNamesCutNFilter[i]);
+                        string foundFile = Path.Combine(clientDirectory, outputFileNames[i]);
                         if (!File.Exists(foundFile))
                         {
                             if (!controller.LocalScratchOption)
@@ -2380,12 +2380,12 @@ namespace Melmedex.Rsm.TestingClients
                         else
                         {
                             additionalFileCount++;
-                            string expectedText = File.ReadAllText(foundFile);
-                            string foundText = File.ReadAllText(expectedFile);
-                            if (expectedText != foundText)
+                            string foundText = File.ReadAllText(foundFile);
+                            string expectedText = File.ReadAllText(expectedFile);
+                            if (foundText != expectedText)
                             {
                                 WriteMessage("Validation", true, 2, true, "Test validation failed, File does not match with expected output {0} \r\n {1} \r\n {2}",
-                                            foundFile, expectedText, foundText);
+                                            foundFile, foundText, expectedText);
                                 return false;
                             }
                             else
@@ -2465,9 +2465,8 @@ namespace Melmedex.Rsm.TestingClients
 
         public void WriteMessage(string taskId, bool error, int indentLevel, bool addPrefix, string messageFormat, params object[] parameters)
         {
-            string msg = SystemMessage.Format(messageFormat, parameters);
+            string message = SystemMessage.Format(messageFormat, parameters);
             string indentString = "  ";
-            string message = msg;
             string newSectionIndicatorPrefix = addPrefix
                 ? SystemMessage.Format("[{0}]", DateTime.Now.ToString("MM/dd/yy HH:mm:ss", CultureInfo.InvariantCulture))
                 : string.Empty;

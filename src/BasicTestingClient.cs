@@ -160,7 +160,7 @@ namespace Melmedex.Rsm.TestingClients
             //				<string>input1.bin</string>
             //				<pub>copy /infile:%InputFile% -outfile:%OutputFile% filesize:%InputFile%</pub>
             //			</arg>
-            long bigFileSize = bigFileSizeInMegabytes * (long)1000000;
+            long bigFileSize = bigFileSizeInMegabytes * 1000000;
 
             string clientDirectory;
             var job = TestFullJobDefinition(queue, rootTemporaryClientDirectory, out clientDirectory,

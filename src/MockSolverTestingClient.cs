@@ -126,10 +126,10 @@ namespace Melmedex.Rsm.TestingClients
         public ITestingClientAsyncResult BasicTestAsync(string queue, string clientDirectory, int numberOfCores, 
             string application, string arguments)
         {
-            TestJobController innerProductJobController = new TestJobController(numberOfCores, application, arguments);
+            TestJobController jobController = new TestJobController(numberOfCores, application, arguments);
 
             return BasicTestAsync(queue, clientDirectory,
-                NoIntermediateActionOrValidation, NoCleanupAction, NoValidateResult, innerProductJobController);
+                NoIntermediateActionOrValidation, NoCleanupAction, NoValidateResult, jobController);
         }
 
         /// <summary>
@@ -1610,9 +1610,9 @@ namespace Melmedex.Rsm.TestingClients
             }
 
             const int maxRetries = 5;
-            bool success2 = false;
+            bool wroteFile = false;
             int retries = 0;
-            while (!success2 && retries < maxRetries)
+            while (!wroteFile && retries < maxRetries)
             {
                 try
                 {
@@ -1652,7 +1652,7 @@ namespace Melmedex.Rsm.TestingClients
                     WriteMessage(controller, false, 2, true, @"Finished writing {0}", scenarioLogPath);
 
                     if (File.Exists(scenarioLogPath))
-                        success2 = true;
+                        wroteFile = true;
                     else
                     {
                         throw new InvalidDataException(@"File " + scenarioLogPath + @" was written, but could not be validated.");
@@ -1662,7 +1662,7 @@ namespace Melmedex.Rsm.TestingClients
                 {
                     WriteMessage(controller, true, 2, true, @"Exception writing {0}: {1}", scenarioLogPath, ex.Message);
                     Console.Error.WriteLine(@"Exception writing {0}: {1}", scenarioLogPath, ex.Message);
-                    success2 = false;
+                    wroteFile = false;
                     Thread.Sleep(500);
                 }
             }
