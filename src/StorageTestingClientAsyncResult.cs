@@ -493,7 +493,7 @@ namespace Melmedex.Rsm.TestingClients
                     //Even though we release, we don't want to cause a serious error in release causing cleanup to occur.
                     bool doCleanup = DetermineCleanup(validationSuccess);
                     _messageWriter(this, false, 0, true, "Releasing job.");
-                    ReleaseAndCleanup(releaseDelegate, exceptionOccurred, false);
+                    ReleaseAndCleanup(releaseDelegate, exceptionOccurred, doCleanup);
                     _messageWriter(this, false, 1, true, doCleanup ? "Job cleaned." : "Job not cleaned.");
                 }
                 else

@@ -174,5 +174,23 @@ namespace Melmedex.Rsm.TestingClients.Tests
         {
             MockSolverTestingClientTests.AssertJobPasses(MockSolverTestingClientTests.Job(job), TestSetup.NewRoot());
         }
+
+        [StorageModeTheory]
+        [Trait("Category", "StorageMode")]
+        [InlineData(TestJobCleanupOption.Always)]
+        public void FailedJobIsCleanedUp(TestJobCleanupOption cleanup)
+        {
+            string clientDirectory = Path.Combine(TestSetup.NewRoot(), "client");
+            var controller = new TestJobController(TestJobType.Normal, 1, 0, new TestFileHandler(), new TestFileHandler(), TestJobAction.None,
+                TestJobActionTiming.None, cleanup);
+            using (var client = new MockSolverTestingClient())
+            {
+                ITestingClientAsyncResult result = client.BasicTestAsync("localhost", clientDirectory, MockSolverTestingClient.NoIntermediateActionOrValidation,
+                    (directory, info) => throw new IOException("cleanup failed"), MockSolverTestingClient.NoValidateResult, controller);
+
+                Assert.False(result.WaitForCompletion());
+            }
+            Assert.False(Directory.Exists(clientDirectory));
+        }
     }
 }
