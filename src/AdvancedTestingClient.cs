@@ -1532,7 +1532,10 @@ namespace Melmedex.Rsm.TestingClients
 
                         // Interrupt the solver job
                         WriteMessage("Validation", false, 1, true, "Stopping inquire job by uploading interrupt file");
-                        CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller);
+                        if (!CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller))
+                        {
+                            return false;
+                        }
 
                         if (!hasInquired)
                         {
@@ -1544,7 +1547,10 @@ namespace Melmedex.Rsm.TestingClients
                 case TestJobAction.Interrupt:
                     // Needs to wait for the file to be generated.
                     WriteMessage("Validation", false, 1, true, "Uploading Interrupt file");
-                    CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller);
+                    if (!CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller))
+                    {
+                        return false;
+                    }
 
                     break;
                 case TestJobAction.Abort:
@@ -1567,9 +1573,11 @@ namespace Melmedex.Rsm.TestingClients
         private ITransferStorageResult DoInquireDownload(string storageId, string clientDirectory, IEnumerable<string> inquireFiles, string progressFilesTag)
         {
             IStorageClient client = StorageClientFactory.Create(_context).CreateStorageClient();
-            ITransferStorageAsyncResult transferResult = client.DownloadAsync(storageId, clientDirectory, inquireFiles, null,
-                                                                                "MockSolverTestingClient " + progressFilesTag, false);
-            return transferResult.WaitForCompletion();
+            using (ITransferStorageAsyncResult transferResult = client.DownloadAsync(storageId, clientDirectory, inquireFiles, null,
+                                                                                "MockSolverTestingClient " + progressFilesTag, false))
+            {
+                return transferResult.WaitForCompletion();
+            }
         }
 
         internal static ReadOnlyCollection<string> GetFilesList(IEnumerable<JobFileDefinition> fileDefinitions, bool automatic, string tag, bool exclusion)
@@ -1596,7 +1604,7 @@ namespace Melmedex.Rsm.TestingClients
             return files.AsReadOnly();
         }
 
-        private void CreateInterruptFileAndUpload(string storageId, string clientDirectory, TestJobController controller)
+        private bool CreateInterruptFileAndUpload(string storageId, string clientDirectory, TestJobController controller)
         {
             if (controller == null)
             {
@@ -1615,11 +1623,13 @@ namespace Melmedex.Rsm.TestingClients
                 if (!interruptTransferResult.WaitForCompletion().Successful)
                 {
                     WriteMessage("Validation", true, 1, true, "Failed to upload interrupt file: {0}.", fileFullpath);
-                    return;
+                    return false;
                 }
 
                 WriteMessage("Validation", false, 1, true, "Upload completed: {0}.", fileFullpath);
             }
+
+            return true;
         }
 
         private string CreateInterruptFile(string clientDirectory, TestJobController controller)

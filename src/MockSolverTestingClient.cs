@@ -1032,13 +1032,19 @@ namespace Melmedex.Rsm.TestingClients
                     }
 
                     WriteMessage(controller, false, 1, true, "Stopping inquire job by uploading interrupt file");
-                    CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller);
+                    if (!CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller))
+                    {
+                        return false;
+                    }
                     if (!validatedInquireFile)
                         return false;
                     break;
                 case TestJobAction.Interrupt:
                     WriteMessage(controller, false, 1, true, "Uploading Interrupt file");
-                    CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller);
+                    if (!CreateInterruptFileAndUpload(fullJobDefinition.PersistedStorageId, clientDirectory, controller))
+                    {
+                        return false;
+                    }
                     break;
                 case TestJobAction.Abort:
                     WriteMessage(controller, false, 1, true, @"Calling Abort");
@@ -1066,8 +1072,9 @@ namespace Melmedex.Rsm.TestingClients
             IEnumerable<string> inquireFiles, string progressFilesTag)
         {
             var storageClient = StorageClientFactory.Create(_context).CreateStorageClient();
-            return storageClient.DownloadAsync(storageId, clientDirectory, inquireFiles, null,
-                                               @"MockSolverTestingClient "+progressFilesTag, false).WaitForCompletion();
+            using (var asyncResult = storageClient.DownloadAsync(storageId, clientDirectory, inquireFiles, null,
+                                                                 @"MockSolverTestingClient "+progressFilesTag, false))
+                return asyncResult.WaitForCompletion();
         }
 
         internal static ReadOnlyCollection<string> GetFilesList(IEnumerable<JobFileDefinition> fileDefinitions, bool automatic, string tag, bool exclusion)
@@ -1098,7 +1105,8 @@ namespace Melmedex.Rsm.TestingClients
         /// <param name="storageId">The id of the remote storage to upload the interrupt file to.</param>
         /// <param name="clientDirectory">The full path to the client directory to place the file in and upload from.</param>
         /// <param name="controller">Specific Testing Client Call controller.</param>
-        private void CreateInterruptFileAndUpload(string storageId, string clientDirectory, TestJobController controller)
+        /// <returns>True if the interrupt file was uploaded</returns>
+        private bool CreateInterruptFileAndUpload(string storageId, string clientDirectory, TestJobController controller)
         {
             if (controller == null)
                 throw new ArgumentNullException(@"controller");
@@ -1111,10 +1119,14 @@ namespace Melmedex.Rsm.TestingClients
                 "MockSolverTestingClient Interrupt", true))
             {
                 if (!asyncResult.WaitForCompletion().Successful)
+                {
                     WriteMessage(controller, true, 1, true, @"Failed to upload interrupt file: {0}.", interruptFile);
+                    return false;
+                }
                 else
                     WriteMessage(controller, false, 1, true, @"Upload completed: {0}.", interruptFile);
             }
+            return true;
         }
 
 
